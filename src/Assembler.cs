@@ -91,10 +91,6 @@ namespace MiniRISC_as
         /// </summary>
         public void Assemble()
         {
-            this.numOfErrors = 0;
-            this.names.Clear();
-            this.errorLines.Clear();
-
             for (this.pass = 1; this.pass <= 2; this.pass++)
             {
                 if (this.pass == 2)
