@@ -253,6 +253,7 @@ namespace MiniRISC_as
             if (this.sourceFile != null)
             {
                 this.sourceFile.Close();
+                this.sourceFile = null;
             }
 
             try
@@ -535,6 +536,8 @@ namespace MiniRISC_as
 
             // reset source file and handling variables
             this.sourceFile.BaseStream.Seek(0L, SeekOrigin.Begin);
+            // A new reader drops the old one's buffered text and skips a byte order mark again.
+            this.sourceFile = new StreamReader(this.sourceFile.BaseStream, Encoding.ASCII);
             // This resets the position the same way Open does and reloads line 1.
             this.lineNumber = 0;
             this.symbolType = SymbolType.Unknown;
@@ -693,7 +696,7 @@ namespace MiniRISC_as
             else
             {
                 // check only for filler characters
-                if (this.IsFillerCharacter(this.currentLine[this.currentPos]))
+                if (this.currentPos < this.currentLine.Length && this.IsFillerCharacter(this.currentLine[this.currentPos]))
                 {
                     // advance to the next character
                     this.currentPos++;

@@ -190,6 +190,22 @@ namespace MiniRISC_as.Tests
             Assert.Equal(new[] { "Error at line 1: value 256 is out of range 0..255." }, messages);
         }
 
+        [Fact]
+        public void LexerRewindsToLineOneAndEndsAnEmptyLine()
+        {
+            string path = WriteSource("\uFEFF\nnop\n");
+            using (LexicalAnalyzer lexer = new LexicalAnalyzer())
+            {
+                lexer.Open(path);
+                lexer.GetNextSymbol(false);
+                Assert.Equal(SymbolType.EndOfLine, lexer.SymbolType);
+
+                lexer.ResetFilePointer();
+                Assert.Equal(1, lexer.LineNumber);
+                Assert.Equal("", lexer.CurrentLine);
+            }
+        }
+
         #endregion
     }
 }
