@@ -29,7 +29,7 @@ namespace MiniRISC_as
 
             // Exactly one argument, the source file name, is accepted. Anything else prints the
             // usage text and exits.
-            if (args.Length != 0x01)
+            if (args.Length != 1)
             {
                 Console.WriteLine("Usage: minirisc-as filename.s");
                 Console.WriteLine();
