@@ -454,7 +454,7 @@ namespace MiniRISC_as
 
             if (hex == null)
             {
-                throw new ArgumentNullException("dec");
+                throw new ArgumentNullException("hex");
             }
 
             if (offset < 0 || offset >= hex.Length)
@@ -725,7 +725,7 @@ namespace MiniRISC_as
                     {
                         this.symbolType = SymbolType.SemiColon;
                         // The comment text runs to the end of the line and is kept in the symbol.
-                        // currentPos is not advanced, so line 593 discards the rest of the line.
+                        // currentPos is not advanced, so the next call reads a new line and drops the rest.
                         this.symbolString = this.currentLine.Substring(this.currentPos);
                         return;
                     }
